@@ -77,7 +77,7 @@ internal sealed class LicensedSelrinexPublisher : IDisposable
         // Product IDs are 2 to 64 characters: a lowercase letter, then lowercase letters, digits
         // or hyphens.
         if (!Regex.IsMatch(product, "\\A[a-z][a-z0-9-]{1,63}\\z")) throw new UserInputException("Enter a valid software product ID before sending to SELRINEX.");
-        await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
+        using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
         // Re-hashes the file before sending so an executable changed after publishing is refused.
         if (!Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(file)).Equals(expectedHash, StringComparison.OrdinalIgnoreCase)) throw new UserInputException("The executable changed. Publish it again before sending.");
         // Rewinds after hashing so the multipart body streams the file from its start.

@@ -101,7 +101,7 @@ internal sealed class SelrinexUploadClient : IDisposable
         // Access is checked again before each upload because rights may have been revoked since
         // sign-in.
         await CheckAccessAsync();
-        await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
+        using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
         // The hash is computed from the same open stream that is later uploaded, so the bytes
         // checked are the bytes sent; FileShare.Read keeps other writers out until the upload
         // ends.
