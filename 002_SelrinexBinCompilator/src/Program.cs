@@ -10,7 +10,7 @@ internal static class Program
     /// window, after the first-start choice.
     /// </summary>
     [STAThread]
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         if (args.Length == 2 && args[0] == "--apply-desktop-update") return PortableCompilerUpdate.Run(args[1]);
         if (CompilerLicenseCommand.TryHandleAsync(args).GetAwaiter().GetResult() is { } exitCode) return exitCode;
