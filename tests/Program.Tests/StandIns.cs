@@ -108,7 +108,7 @@ internal static class StandIns
     {
         for (var attempt = 0; attempt < 300; attempt++)
         {
-            if (Application.OpenForms.OfType<ActivationWindow>().FirstOrDefault() is { IsHandleCreated: true } window && (bool)window.Invoke(new Func<bool>(() => ready(window)))) return window;
+            if (Application.OpenForms.OfType<ActivationWindow>().LastOrDefault() is { IsHandleCreated: true } window && (bool)window.Invoke(new Func<bool>(() => ready(window)))) return window;
             await Task.Delay(100);
         }
         throw new TimeoutException("The activation window did not reach the expected state.");
