@@ -52,7 +52,7 @@ internal static class StandIns
         start.ArgumentList.Add(Path.Combine(Root, "stubs", script));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         var process = Process.Start(start)!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
+        AppDomain.CurrentDomain.DomainUnload += (_, _) => process.Kill();
         return script == "selrinex_server.py" ? [process.StandardOutput.ReadLine()!, process.StandardOutput.ReadLine()!] : [process.StandardOutput.ReadLine()!];
     }
 
