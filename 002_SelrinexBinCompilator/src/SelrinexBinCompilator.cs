@@ -96,7 +96,7 @@ internal sealed class LicensedSelrinexPublisher : IDisposable
         if (!response.IsSuccessStatusCode || response.RequestMessage?.RequestUri != request.RequestUri) throw new UserInputException("SELRINEX publication failed (HTTP " + ((int)response.StatusCode) + "). Check the licence, SELRINEX subscription and release version.");
         await response.Content.LoadIntoBufferAsync(16 * 1024);
         var receipt = await response.Content.ReadFromJsonAsync<SelrinexUploadReceipt>() ?? throw new IOException("Missing publication receipt.");
-        var productUrl = destination.Origin + "/published-software/" + product;
+        var productUrl = destination.Origin!.TrimEnd('/') + "/published-software/" + product;
         // The receipt must echo version, size and hash, and its URLs must match
         // origin/published-software/product exactly, so a different release cannot be accepted
         // silently.
