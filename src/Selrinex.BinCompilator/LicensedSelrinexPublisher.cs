@@ -28,7 +28,7 @@ internal sealed class LicensedSelrinexPublisher : IDisposable
     {
         // The licence client is only used to resolve the portal base address and is disposed
         // straight away.
-        using var licence = new LicenseClient(portal, "bin-compilator");
+        using var licence = new LicenseClient(portal, CompilerLicenseClient.Product);
         this.portal = licence.Portal;
         this.credential = credential;
         this.http = http;
@@ -39,7 +39,7 @@ internal sealed class LicensedSelrinexPublisher : IDisposable
         var identity = credential();
         // Credentials are read fresh on every request, so a changed licence takes effect without
         // rebuilding the publisher.
-        using var request = new HttpRequestMessage(HttpMethod.Post, portal + "/software-licensing/bin-compilator/publication") { Content = JsonContent.Create(new { identity.Id, identity.Secret, Machine = identity.Machine, Product = product }) };
+        using var request = new HttpRequestMessage(HttpMethod.Post, portal + "/software-licensing/bin-compilator/publication") { Content = JsonContent.Create(new { identity.Id, identity.Secret, identity.Machine, Product = product }) };
         request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true, NoStore = true };
         using var response = await http.SendAsync(request);
         // A final request URI different from the one sent means the call was redirected, which is
